@@ -130,8 +130,8 @@ namespace SummonInheritance
 
         /// <summary>
         /// The first matching rule decides the result, so order matters. Engi turrets are excluded
-        /// first, and "DroneBackup" is tested before the generic "Drone" rule, which would also
-        /// match it.
+        /// first, and "DroneBackup" and "SquidTurret" are tested before the generic "Drone" and
+        /// "Turret" rule, which would also match them.
         /// </summary>
         public static bool ShouldInherit(CharacterMaster minionMaster, out CharacterMaster ownerMaster)
         {
@@ -172,6 +172,12 @@ namespace SummonInheritance
                 return ModConfig.InheritBackupDrones.Value;
             }
 
+            // Squid Turrets
+            if (bodyName.Contains("SquidTurret") || masterName.Contains("SquidTurret"))
+            {
+                return ModConfig.InheritSquidTurrets.Value;
+            }
+
             // Drones and Turrets (purchasable)
             if ((body != null && (body.bodyFlags.HasFlag((CharacterBody.BodyFlags)4194304) || body.bodyFlags.HasFlag((CharacterBody.BodyFlags)33554432))) ||
                 bodyName.Contains("Drone") || bodyName.Contains("Turret") ||
@@ -197,12 +203,6 @@ namespace SummonInheritance
                 masterName.Contains("RoboBall") || masterName.Contains("Solus"))
             {
                 return ModConfig.InheritSolusProbes.Value;
-            }
-
-            // Squid Turrets
-            if (bodyName.Contains("SquidTurret") || masterName.Contains("SquidTurret"))
-            {
-                return ModConfig.InheritSquidTurrets.Value;
             }
 
             // Ghosts
