@@ -9,8 +9,8 @@ namespace RiskOfOptions
 {
     public static class ModSettingsManager
     {
-        public static string Description { get; private set; }
-        public static Sprite Icon { get; private set; }
+        public static string Description { get; set; }
+        public static Sprite Icon { get; set; }
         public static List<Options.BaseOption> Options { get; } = new List<Options.BaseOption>();
 
         public static void SetModDescription(string description, string modGuid, string modName) => Description = description;

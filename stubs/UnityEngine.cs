@@ -87,6 +87,7 @@ namespace UnityEngine
     {
         public void StartCoroutine(IEnumerator routine)
         {
+            if (this == null) throw new InvalidOperationException("Coroutine couldn't be started: the behaviour is destroyed.");
             if (routine.MoveNext()) Frame.coroutines.Add((this, routine));
         }
     }
