@@ -7,36 +7,20 @@ using UnityEngine.Networking;
 
 NetworkServer.active = true;
 
-ItemDef Item(string name, ItemTier tier) => new ItemDef { name = name, tier = tier };
-var syringe = Item("Syringe", ItemTier.Tier1);
-var hoof = Item("Hoof", ItemTier.Tier1);
-var behemoth = Item("Behemoth", ItemTier.Tier3);
-var knurl = Item("Knurl", ItemTier.Boss);
-var relic = Item("StarRelic", (ItemTier)20);
-RoR2Content.Items.Ghost = Item("Ghost", ItemTier.NoTier);
-RoR2Content.Items.ExtraLife = Item("ExtraLife", ItemTier.Tier3);
-RoR2Content.Items.LunarPrimaryReplacement = Item("LunarPrimaryReplacement", ItemTier.Lunar);
-RoR2Content.Items.LunarSecondaryReplacement = Item("LunarSecondaryReplacement", ItemTier.Lunar);
-RoR2Content.Items.LunarUtilityReplacement = Item("LunarUtilityReplacement", ItemTier.Lunar);
-RoR2Content.Items.LunarSpecialReplacement = Item("LunarSpecialReplacement", ItemTier.Lunar);
-DLC1Content.Items.ExtraLifeVoid = Item("ExtraLifeVoid", ItemTier.VoidTier3);
-ItemCatalog.SetItemDefs(new[] { syringe, hoof, behemoth, knurl, relic, RoR2Content.Items.Ghost, RoR2Content.Items.ExtraLife,
-    RoR2Content.Items.LunarPrimaryReplacement, RoR2Content.Items.LunarSecondaryReplacement, RoR2Content.Items.LunarUtilityReplacement,
-    RoR2Content.Items.LunarSpecialReplacement, DLC1Content.Items.ExtraLifeVoid });
-ItemTierCatalog.SetItemTierDefs(Enum.GetValues<ItemTier>().Where(tier => tier != ItemTier.NoTier).Select(tier => new ItemTierDef { name = tier + "Def", tier = tier })
-    .Append(new ItemTierDef { name = "RelicDef", tier = (ItemTier)20 }).ToArray());
+var syringe = GameHost.Item("Syringe", ItemTier.Tier1);
+var hoof = GameHost.Item("Hoof", ItemTier.Tier1);
+var behemoth = GameHost.Item("Behemoth", ItemTier.Tier3);
+var knurl = GameHost.Item("Knurl", ItemTier.Boss);
+var relic = GameHost.Item("StarRelic", (ItemTier)20);
+GameHost.FillItemCatalog(syringe, hoof, behemoth, knurl, relic);
+ItemTierCatalog.SetItemTierDefs(GameHost.VanillaTierDefs().Append(new ItemTierDef { name = "RelicDef", tier = (ItemTier)20 }).ToArray());
 
 // The loader: RiskOfOptions is loaded, then this plugin is added to a GameObject so that Awake runs.
 BepInEx.Bootstrap.Chainloader.PluginInfos["com.rune580.riskofoptions"] = new BepInEx.PluginInfo();
 var plugin = new GameObject("BepInEx_Manager").AddComponent<SummonInheritancePlugin>();
 ItemTierCatalog.availability.MakeAvailable();
 
-CharacterMaster Master(string name)
-{
-    var go = new GameObject(name);
-    go.AddComponent<Inventory>();
-    return go.AddComponent<CharacterMaster>();
-}
+CharacterMaster Master(string name) => GameHost.Master(new GameObject(name));
 var player = Master("CommandoMaster");
 player.gameObject.AddComponent<PlayerCharacterMasterController>();
 player.inventory.GiveItemPermanent(syringe.itemIndex, 3);

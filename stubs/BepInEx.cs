@@ -66,7 +66,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(defaultValue);
             entries[(section, key)] = entry;
             return entry;
         }
@@ -74,19 +74,9 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public string Section { get; }
-        public string Key { get; }
         public object DefaultValue { get; }
-        public string Description { get; }
-        public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(string section, string key, object defaultValue, string description)
-        {
-            Section = section;
-            Key = key;
-            DefaultValue = defaultValue;
-            Description = description;
-        }
+        protected ConfigEntryBase(object defaultValue) { DefaultValue = defaultValue; }
     }
 
     public class ConfigEntry<T> : ConfigEntryBase
@@ -95,8 +85,8 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(string section, string key, T defaultValue, string description)
-            : base(section, key, defaultValue, description)
+        internal ConfigEntry(T defaultValue)
+            : base(defaultValue)
         {
             value = defaultValue;
         }
@@ -111,7 +101,5 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }

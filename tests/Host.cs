@@ -4,6 +4,7 @@ using RoR2;
 using SummonInheritance;
 using UnityEngine;
 using UnityEngine.Networking;
+using static GameHost;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -14,13 +15,10 @@ using UnityEngine.Networking;
 /// </summary>
 public abstract class Host : IDisposable
 {
-    protected static ItemDef Item(string name, ItemTier tier, params ItemTag[] tags) => new ItemDef { name = name, tier = tier, tags = tags };
-
     protected readonly ItemDef Syringe = Item("Syringe", ItemTier.Tier1), Behemoth = Item("Behemoth", ItemTier.Tier3),
         Relic = Item("StarRelic", (ItemTier)20), Unlisted = Item("Unlisted", (ItemTier)21), Tagged = Item("Tagged", ItemTier.Tier1, (ItemTag)13),
         NoTierItem = Item("Nothing", ItemTier.NoTier);
-    protected readonly List<ItemTierDef> TierDefs = Enum.GetValues<ItemTier>().Where(tier => tier != ItemTier.NoTier)
-        .Select(tier => new ItemTierDef { name = tier + "Def", tier = tier }).Append(new ItemTierDef { name = "RelicDef", tier = (ItemTier)20 }).ToList();
+    protected readonly List<ItemTierDef> TierDefs = VanillaTierDefs().Append(new ItemTierDef { name = "RelicDef", tier = (ItemTier)20 }).ToList();
     protected readonly CharacterMaster Player;
     protected SummonInheritancePlugin Plugin;
     private readonly List<GameObject> made = new List<GameObject>();
@@ -28,16 +26,7 @@ public abstract class Host : IDisposable
     protected Host()
     {
         NetworkServer.active = true;
-        RoR2Content.Items.Ghost = Item("Ghost", ItemTier.Tier1);
-        RoR2Content.Items.ExtraLife = Item("ExtraLife", ItemTier.Tier3);
-        RoR2Content.Items.LunarPrimaryReplacement = Item("LunarPrimaryReplacement", ItemTier.Lunar);
-        RoR2Content.Items.LunarSecondaryReplacement = Item("LunarSecondaryReplacement", ItemTier.Lunar);
-        RoR2Content.Items.LunarUtilityReplacement = Item("LunarUtilityReplacement", ItemTier.Lunar);
-        RoR2Content.Items.LunarSpecialReplacement = Item("LunarSpecialReplacement", ItemTier.Lunar);
-        DLC1Content.Items.ExtraLifeVoid = Item("ExtraLifeVoid", ItemTier.VoidTier3);
-        ItemCatalog.SetItemDefs(new[] { Syringe, Behemoth, Relic, Unlisted, Tagged, NoTierItem, RoR2Content.Items.Ghost,
-            RoR2Content.Items.ExtraLife, DLC1Content.Items.ExtraLifeVoid, RoR2Content.Items.LunarPrimaryReplacement,
-            RoR2Content.Items.LunarSecondaryReplacement, RoR2Content.Items.LunarUtilityReplacement, RoR2Content.Items.LunarSpecialReplacement });
+        FillItemCatalog(Syringe, Behemoth, Relic, Unlisted, Tagged, NoTierItem);
         ItemTierCatalog.availability = new ResourceAvailability();
         ModConfig.TierConfigs.Clear();
         ModConfig.TierDefNameConfigs.Clear();
@@ -64,12 +53,7 @@ public abstract class Host : IDisposable
         return go;
     }
 
-    protected CharacterMaster Master(string name)
-    {
-        var go = Make(name);
-        go.AddComponent<Inventory>();
-        return go.AddComponent<CharacterMaster>();
-    }
+    protected CharacterMaster Master(string name) => GameHost.Master(Make(name));
 
     /// <summary>A minion of the owner (the player by default), one frame later.</summary>
     protected CharacterMaster Summon(string name, CharacterMaster owner = null, bool step = true)

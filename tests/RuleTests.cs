@@ -68,6 +68,7 @@ public class RuleTests : Host
     {
         Load();
         ModConfig.BlacklistedItems.Value = "";
+        RoR2Content.Items.Ghost.tier = ItemTier.Tier1; // so that only the Ghost rule stops it
         var guarded = new[] { Tagged, RoR2Content.Items.Ghost, RoR2Content.Items.LunarPrimaryReplacement, RoR2Content.Items.LunarSecondaryReplacement,
             RoR2Content.Items.LunarUtilityReplacement, RoR2Content.Items.LunarSpecialReplacement, RoR2Content.Items.ExtraLife, DLC1Content.Items.ExtraLifeVoid };
         foreach (var item in guarded) Player.inventory.GiveItemPermanent(item.itemIndex, 1);
@@ -83,6 +84,8 @@ public class RuleTests : Host
     [Fact]
     public void IsTierAllowed_TriesNoTier_ThenTheDefName_ThenTheEnum_ThenTheModdedFallback()
     {
+        // Tier3 has no def. ScavTier1Def, a second def of Tier1, gets its own setting and takes over
+        // the enum's entry, while the name Tier1Def still points at InheritTier_Tier1.
         TierDefs.RemoveAll(def => def.tier == ItemTier.Tier3);
         TierDefs.Add(new ItemTierDef { name = "ScavTier1Def", tier = ItemTier.Tier1 });
         Load();
@@ -99,27 +102,23 @@ public class RuleTests : Host
         Assert.True(ModConfig.IsTierAllowed(Relic));
     }
 
-    [Fact]
-    public void NothingHappens_OnAClient_OrWithTheModOff()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void NothingHappens_OnAClient_OrWithTheModOff(bool onClient)
     {
         Load();
         Player.inventory.GiveItemPermanent(Syringe.itemIndex, 1);
         var drone = Summon("Drone1Master");
-        ModConfig.ModEnabled.Value = false;
+        if (onClient) NetworkServer.active = false;
+        else ModConfig.ModEnabled.Value = false;
+
         Player.inventory.GiveItemPermanent(Syringe.itemIndex, 1);
         StartStage();
         var later = Summon("Drone2Master");
         Frame.Step();
-        Assert.Null(later.GetComponent<MinionInheritanceSync>());
-        Assert.Equal(1, Count(drone, Syringe));
 
-        ModConfig.ModEnabled.Value = true;
-        NetworkServer.active = false;
-        Player.inventory.GiveItemPermanent(Syringe.itemIndex, 1);
-        StartStage();
-        var onClient = Summon("Drone3Master");
-        Frame.Step();
-        Assert.Null(onClient.GetComponent<MinionInheritanceSync>());
+        Assert.Null(later.GetComponent<MinionInheritanceSync>());
         Assert.Equal(1, Count(drone, Syringe));
     }
 }
