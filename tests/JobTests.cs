@@ -73,7 +73,8 @@ public class JobTests : Host
         Assert.StartsWith("Allows all summoned minions", ModSettingsManager.Description);
         Assert.Equal(256, ModSettingsManager.Icon.texture.width);
         var entries = ModSettingsManager.Options.Select(option => option.Entry).ToList();
-        Assert.Equal(26, entries.Distinct().Count());
+        Assert.Equal(26, entries.Count);
+        Assert.Distinct(entries);
         Assert.Contains(Plugin.Config["2. Item Tiers", "InheritTier_Relic"], entries);
         Assert.DoesNotContain(ModConfig.BlacklistedItems, entries);
         var multiplier = ModSettingsManager.Options.OfType<StepSliderOption>().Single().Config;
@@ -84,10 +85,12 @@ public class JobTests : Host
         UnityEngine.Object.Destroy(Plugin.gameObject);
         ModSettingsManager.Options.Clear();
         ModSettingsManager.Description = null;
-        ModConfig.TierDefNameConfigs.Clear();
+        ModSettingsManager.Icon = null;
+        ModConfig.TierDefNameConfigs.Clear(); // so that the Relic tier is discovered again
         Load(riskOfOptions: false);
         Assert.Empty(ModSettingsManager.Options);
         Assert.Null(ModSettingsManager.Description);
+        Assert.Null(ModSettingsManager.Icon);
     }
 
     [Fact]
