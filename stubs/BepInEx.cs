@@ -47,9 +47,9 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
+        private readonly string sourceName;
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
+        public void LogInfo(object data) => Console.WriteLine($"[Info   :{sourceName}] {data}");
     }
 }
 
