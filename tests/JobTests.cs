@@ -132,9 +132,8 @@ public class JobTests : Host
     {
         Load();
         Player.inventory.SetEquipmentIndex((EquipmentIndex)7);
-        var armed = Master("EquipmentDroneMaster");
+        var armed = Summon("EquipmentDroneMaster", step: false);
         armed.inventory.SetEquipmentIndex((EquipmentIndex)3);
-        armed.gameObject.AddComponent<MinionOwnership>().SetOwner(Player);
 
         var drone = Summon("Drone1Master");
         var empty = Summon("EquipmentDroneMaster");

@@ -49,14 +49,13 @@ public class RuleTests : Host
         Load();
         ModConfig.BlacklistedItems.Value = "syringe";
         Setting<bool>("2. Item Tiers", "InheritTier_Tier3").Value = false;
-        var minion = Master("Drone1Master");
+        var minion = Summon("Drone1Master", step: false);
         foreach (var item in new[] { Syringe, Behemoth, NoTierItem })
         {
             Player.inventory.GiveItemPermanent(item.itemIndex, 5);
             minion.inventory.GiveItemPermanent(item.itemIndex, 2);
         }
 
-        minion.gameObject.AddComponent<MinionOwnership>().SetOwner(Player);
         Frame.Step();
 
         Assert.NotNull(minion.GetComponent<MinionInheritanceSync>());
