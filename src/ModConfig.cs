@@ -156,7 +156,7 @@ namespace SummonInheritance
                         // Register it live to RoR2 Options menu if ROO is present
                         if (riskOfOptionsInstalled)
                         {
-                            TryRegisterOption(new RiskOfOptions.Options.CheckBoxOption(entry));
+                            TryRegisterOption(entry);
                         }
                         UnityEngine.Debug.Log($"[SummonInheritance] Dynamically registered tier: {cleanName} ({tierDef.tier})");
                     }
@@ -301,11 +301,11 @@ namespace SummonInheritance
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining | System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
-        private static void TryRegisterOption(RiskOfOptions.Options.BaseOption option)
+        private static void TryRegisterOption(ConfigEntry<bool> entry)
         {
             try
             {
-                RiskOfOptions.ModSettingsManager.AddOption(option);
+                RiskOfOptions.ModSettingsManager.AddOption(new RiskOfOptions.Options.CheckBoxOption(entry));
             }
             catch (Exception e)
             {
