@@ -242,7 +242,7 @@ namespace SummonInheritance
         {
             try
             {
-                RiskOfOptions.ModSettingsManager.SetModDescription("Allows all summoned minions, drones, turrets, and allied creatures in your team to inherit your items and equipment.", "com.Antigravity.SummonInheritance", "SummonInheritance");
+                RiskOfOptions.ModSettingsManager.SetModDescription("Allows all summoned minions, drones, turrets, and allied creatures in your team to inherit your items and equipment.", SummonInheritancePlugin.PluginGUID, SummonInheritancePlugin.PluginName);
 
                 // Try to load embedded icon
                 try
@@ -258,7 +258,7 @@ namespace SummonInheritance
                             UnityEngine.Texture2D tex = new UnityEngine.Texture2D(256, 256, UnityEngine.TextureFormat.RGBA32, false);
                             if (UnityEngine.ImageConversion.LoadImage(tex, bytes))
                             {
-                                RiskOfOptions.ModSettingsManager.SetModIcon(UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0, 0, tex.width, tex.height), new UnityEngine.Vector2(0.5f, 0.5f)), "com.Antigravity.SummonInheritance", "SummonInheritance");
+                                RiskOfOptions.ModSettingsManager.SetModIcon(UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0, 0, tex.width, tex.height), new UnityEngine.Vector2(0.5f, 0.5f)), SummonInheritancePlugin.PluginGUID, SummonInheritancePlugin.PluginName);
                             }
                         }
                     }
