@@ -25,7 +25,7 @@ namespace SummonInheritance
         /// Keys ignore case. This map holds both the "InheritTier_X" config keys and the tier def
         /// names, all pointing at the same entries, so one setting can be found by either name.
         /// </summary>
-        public static readonly Dictionary<string, ConfigEntry<bool>> TierDefNameConfigs = new Dictionary<string, ConfigEntry<bool>>(System.StringComparer.OrdinalIgnoreCase);
+        public static readonly Dictionary<string, ConfigEntry<bool>> TierDefNameConfigs = new Dictionary<string, ConfigEntry<bool>>(StringComparer.OrdinalIgnoreCase);
 
         // Summon Types Toggle Settings
         public static ConfigEntry<bool> InheritDronesAndTurrets;
@@ -220,10 +220,9 @@ namespace SummonInheritance
         {
             parsedBlacklist.Clear();
             if (string.IsNullOrWhiteSpace(BlacklistedItems.Value)) return;
-            string[] items = BlacklistedItems.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string i in items)
+            foreach (string item in BlacklistedItems.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                parsedBlacklist.Add(i.Trim());
+                parsedBlacklist.Add(item.Trim());
             }
         }
 
